@@ -35,6 +35,7 @@ namespace AlveRa
         private const string ApiBaseUrl = "https://services.downloader.example/";
         private const string LoginApiUrl = ApiBaseUrl + "login.php";
         private const string StatusApiUrl = ApiBaseUrl + "status.php";
+        private const string RegisterApiUrl = ApiBaseUrl + "register.php";
 
         public async Task<ApiResponse> LoginAsync(string email, string password)
         {
@@ -72,6 +73,27 @@ namespace AlveRa
                 // Same form-posted, exception-swallowing pattern as LoginAsync; an empty or null
                 // token is still sent.
                 var response = await client.PostAsync(StatusApiUrl, content);
+                string json = await response.Content.ReadAsStringAsync();
+                return JsonSerializer.Deserialize<ApiResponse>(json) ?? new ApiResponse { Status = "error", Message = "Error al procesar respuesta." };
+            }
+            catch (Exception ex)
+            {
+                return new ApiResponse { Status = "error", Message = "Error de conexión: " + ex.Message };
+            }
+        }
+
+        public async Task<ApiResponse> RegisterAsync(string nombre, string email, string password)
+        {
+            try
+            {
+                var postData = new List<KeyValuePair<string, string>>
+                {
+                    new KeyValuePair<string, string>("nombre", nombre),
+                    new KeyValuePair<string, string>("email", email),
+                    new KeyValuePair<string, string>("password", password)
+                };
+                var content = new FormUrlEncodedContent(postData);
+                var response = await client.PostAsync(RegisterApiUrl, content);
                 string json = await response.Content.ReadAsStringAsync();
                 return JsonSerializer.Deserialize<ApiResponse>(json) ?? new ApiResponse { Status = "error", Message = "Error al procesar respuesta." };
             }
