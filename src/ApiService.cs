@@ -32,10 +32,11 @@ namespace AlveRa
         /// of opening new sockets each time.
         /// </summary>
         private static readonly HttpClient client = new HttpClient();
-        private const string ApiBaseUrl = "https://services.downloader.example/";
-        private const string LoginApiUrl = ApiBaseUrl + "login.php";
-        private const string StatusApiUrl = ApiBaseUrl + "status.php";
-        private const string RegisterApiUrl = ApiBaseUrl + "register.php";
+        // ALVERA_API_URL, when set, points the program at another sign-in server (with its final "/").
+        private static readonly string ApiBaseUrl = Environment.GetEnvironmentVariable("ALVERA_API_URL") ?? "https://services.downloader.example/";
+        private static readonly string LoginApiUrl = ApiBaseUrl + "login.php";
+        private static readonly string StatusApiUrl = ApiBaseUrl + "status.php";
+        private static readonly string RegisterApiUrl = ApiBaseUrl + "register.php";
 
         public async Task<ApiResponse> LoginAsync(string email, string password)
         {
