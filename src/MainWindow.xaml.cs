@@ -448,6 +448,7 @@ namespace AlveRa
             string selectedGenre = CmbGenre.SelectedItem?.ToString() ?? "Pop";
             
             SetLoading(true, "Analizando metadatos y enlaces...");
+            bool cancelled = false;
 
             await Task.Run(() =>
             {
@@ -458,6 +459,7 @@ namespace AlveRa
 
                     if (url.Contains("list="))
                     {
+                        var playlistItems = new List<PlaylistItem>();
                         var processInfo = new ProcessStartInfo
                         {
                             FileName = YtdlpPath,
@@ -479,13 +481,33 @@ namespace AlveRa
                                     {
                                         var temp = JObject.Parse(line);
                                         var u = temp["url"]?.ToString();
-                                        if (!string.IsNullOrEmpty(u)) playlistUrls.Add(u);
+                                        if (!string.IsNullOrEmpty(u)) playlistItems.Add(new PlaylistItem
+                                        {
+                                            Title = temp.Value<string>("title") ?? "",
+                                            Artist = temp.Value<string>("uploader") ?? temp.Value<string>("channel") ?? "",
+                                            Url = u,
+                                            Duration = temp.Value<string>("duration_string") ?? "",
+                                            ThumbnailUrl = temp["thumbnails"]?.FirstOrDefault()?.Value<string>("url") ?? ""
+                                        });
                                     }
                                     catch { }
                                 }
                                 process.WaitForExit();
                             }
                         }
+
+                        // El usuario elige las pistas, la calidad y el género de la lista
+                        List<PlaylistItem>? selectedItems = null;
+                        Dispatcher.Invoke(() =>
+                        {
+                            var dialog = new PlaylistSelectionDialog(playlistItems, Genres.OrderBy(g => g).ToList()) { Owner = this };
+                            if (dialog.ShowDialog() != true) return;
+                            selectedItems = dialog.SelectedItems;
+                            selectedQuality = dialog.SelectedAudioQuality;
+                            selectedGenre = dialog.SelectedGenre;
+                        });
+                        if (selectedItems == null) { cancelled = true; return; }
+                        playlistUrls.AddRange(selectedItems.Select(item => item.Url));
                     }
                     else
                     {
@@ -584,7 +606,7 @@ namespace AlveRa
                 }
             });
 
-            SetLoading(false, "¡Audio descargado con éxito!");
+            SetLoading(false, cancelled ? "Descarga cancelada." : "¡Audio descargado con éxito!");
             RefreshFileList();
         }
 
