@@ -11,10 +11,6 @@ namespace AlveRa
 {
     public partial class LoginWindow : Window
     {
-        private static readonly string AppDataFolder = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-            "AlveRa");
-
         private void BtnLogin_Click(object sender, RoutedEventArgs e)
         {
             ExecuteLogin();
