@@ -38,17 +38,44 @@ namespace AlveRa
         private static readonly string StatusApiUrl = ApiBaseUrl + "status.php";
         private static readonly string RegisterApiUrl = ApiBaseUrl + "register.php";
 
-        public async Task<ApiResponse> LoginAsync(string email, string password)
+        public Task<ApiResponse> LoginAsync(string email, string password)
+        {
+            var postData = new List<KeyValuePair<string, string>>
+            {
+                new KeyValuePair<string, string>("email", email),
+                new KeyValuePair<string, string>("password", password)
+            };
+            return PostFormAsync(LoginApiUrl, postData);
+        }
+
+        public Task<ApiResponse> CheckStatusAsync(string token)
+        {
+            // Same form-posted, exception-swallowing pattern as LoginAsync; an empty or null
+            // token is still sent.
+            var postData = new List<KeyValuePair<string, string>>
+            {
+                new KeyValuePair<string, string>("token", token)
+            };
+            return PostFormAsync(StatusApiUrl, postData);
+        }
+
+        public Task<ApiResponse> RegisterAsync(string nombre, string email, string password)
+        {
+            var postData = new List<KeyValuePair<string, string>>
+            {
+                new KeyValuePair<string, string>("nombre", nombre),
+                new KeyValuePair<string, string>("email", email),
+                new KeyValuePair<string, string>("password", password)
+            };
+            return PostFormAsync(RegisterApiUrl, postData);
+        }
+
+        private static async Task<ApiResponse> PostFormAsync(string url, List<KeyValuePair<string, string>> postData)
         {
             try
             {
-                var postData = new List<KeyValuePair<string, string>>
-                {
-                    new KeyValuePair<string, string>("email", email),
-                    new KeyValuePair<string, string>("password", password)
-                };
                 var content = new FormUrlEncodedContent(postData);
-                var response = await client.PostAsync(LoginApiUrl, content);
+                var response = await client.PostAsync(url, content);
                 string json = await response.Content.ReadAsStringAsync();
                 // The body is parsed whatever the HTTP status, so a server error page that is not
                 // valid JSON throws and is reported by the catch as a connection error.
@@ -58,48 +85,6 @@ namespace AlveRa
             {
                 // Never throws to the caller: any failure, including a JSON parse error, becomes
                 // an "error" response carrying the exception text.
-                return new ApiResponse { Status = "error", Message = "Error de conexión: " + ex.Message };
-            }
-        }
-
-        public async Task<ApiResponse> CheckStatusAsync(string token)
-        {
-            try
-            {
-                var postData = new List<KeyValuePair<string, string>>
-                {
-                    new KeyValuePair<string, string>("token", token)
-                };
-                var content = new FormUrlEncodedContent(postData);
-                // Same form-posted, exception-swallowing pattern as LoginAsync; an empty or null
-                // token is still sent.
-                var response = await client.PostAsync(StatusApiUrl, content);
-                string json = await response.Content.ReadAsStringAsync();
-                return JsonSerializer.Deserialize<ApiResponse>(json) ?? new ApiResponse { Status = "error", Message = "Error al procesar respuesta." };
-            }
-            catch (Exception ex)
-            {
-                return new ApiResponse { Status = "error", Message = "Error de conexión: " + ex.Message };
-            }
-        }
-
-        public async Task<ApiResponse> RegisterAsync(string nombre, string email, string password)
-        {
-            try
-            {
-                var postData = new List<KeyValuePair<string, string>>
-                {
-                    new KeyValuePair<string, string>("nombre", nombre),
-                    new KeyValuePair<string, string>("email", email),
-                    new KeyValuePair<string, string>("password", password)
-                };
-                var content = new FormUrlEncodedContent(postData);
-                var response = await client.PostAsync(RegisterApiUrl, content);
-                string json = await response.Content.ReadAsStringAsync();
-                return JsonSerializer.Deserialize<ApiResponse>(json) ?? new ApiResponse { Status = "error", Message = "Error al procesar respuesta." };
-            }
-            catch (Exception ex)
-            {
                 return new ApiResponse { Status = "error", Message = "Error de conexión: " + ex.Message };
             }
         }
