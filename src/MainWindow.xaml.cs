@@ -397,17 +397,22 @@ namespace AlveRa
 
                 SetLoading(true, "Descargando video en " + selectedFormatStr + "...");
 
-                await Task.Run(() =>
+                bool downloaded = false;
+                try
                 {
-                    DownloadVideoProcess(url, selectedFormatCmd);
-                });
+                    downloaded = await Task.Run(() => DownloadVideoProcess(url, selectedFormatCmd));
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show("Error de descarga: " + ex.Message, "Aviso", MessageBoxButton.OK, MessageBoxImage.Error);
+                }
 
-                SetLoading(false, "¡Descarga de video completada!");
+                SetLoading(false, downloaded ? "¡Descarga de video completada!" : "No se pudo descargar el video.");
                 RefreshFileList();
             }
         }
 
-        private void DownloadVideoProcess(string url, string formatCmd)
+        private bool DownloadVideoProcess(string url, string formatCmd)
         {
             string targetFolder = GetTargetFolder(false);
             string outputPath = Path.Combine(targetFolder, "%(title)s.%(ext)s");
@@ -427,8 +432,9 @@ namespace AlveRa
 
             using (var process = Process.Start(processInfo))
             {
-                if (process == null) return;
+                if (process == null) return false;
                 process.WaitForExit();
+                return process.ExitCode == 0;
             }
         }
 
