@@ -9,12 +9,14 @@ namespace AlveRa
     {
         private readonly string _adUrl;
         private int _secondsLeft;
+        private bool _closed;
 
         public AdWindow(string adUrl, int seconds)
         {
             InitializeComponent();
             _adUrl = adUrl;
             _secondsLeft = seconds;
+            Closed += (s, e) => _closed = true;
         }
 
         private async void BtnOpenAd_Click(object sender, RoutedEventArgs e)
@@ -35,6 +37,8 @@ namespace AlveRa
                 _secondsLeft--;
             }
 
+            // Cerrada por el usuario durante la cuenta: ya no admite DialogResult
+            if (_closed) return;
             this.DialogResult = true;
             this.Close();
         }
