@@ -740,6 +740,7 @@ namespace AlveRa
                     }
                     else
                     {
+                        TxtArtist.Text = string.Empty;
                         TxtTitle.Text = Path.GetFileNameWithoutExtension(fileEntry.Nombre);
                     }
                 }
