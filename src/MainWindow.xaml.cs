@@ -734,7 +734,7 @@ namespace AlveRa
                 {
                     if (fileEntry.Nombre.Contains(" - "))
                     {
-                        string[] parts = fileEntry.Nombre.Split(new[] { " - " }, StringSplitOptions.None);
+                        string[] parts = fileEntry.Nombre.Split(new[] { " - " }, 2, StringSplitOptions.None);
                         TxtArtist.Text = parts[0];
                         TxtTitle.Text = Path.GetFileNameWithoutExtension(parts[1]);
                     }
