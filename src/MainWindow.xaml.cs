@@ -455,6 +455,7 @@ namespace AlveRa
             
             SetLoading(true, "Analizando metadatos y enlaces...");
             bool cancelled = false;
+            bool failed = false;
 
             await Task.Run(() =>
             {
@@ -603,16 +604,18 @@ namespace AlveRa
                         {
                             if (process == null) continue;
                             process.WaitForExit();
+                            if (process.ExitCode != 0) failed = true;
                         }
                     }
                 }
                 catch (Exception ex)
                 {
+                    failed = true;
                     Dispatcher.Invoke(() => MessageBox.Show("Error de descarga: " + ex.Message, "Aviso", MessageBoxButton.OK, MessageBoxImage.Error));
                 }
             });
 
-            SetLoading(false, cancelled ? "Descarga cancelada." : "¡Audio descargado con éxito!");
+            SetLoading(false, cancelled ? "Descarga cancelada." : failed ? "No se pudo descargar el audio." : "¡Audio descargado con éxito!");
             RefreshFileList();
         }
 
