@@ -652,7 +652,8 @@ namespace AlveRa
                     if (keepOriginal) { finalTitle += " (Audio)"; }
                     
                     string finalFilename = SanitizeFilename(finalTitle) + ".mp3";
-                    string finalPath = Path.Combine(DownloadFolder, finalFilename);
+                    // Al reemplazar, el MP3 ocupa la carpeta del original
+                    string finalPath = Path.Combine(keepOriginal ? DownloadFolder : Path.GetDirectoryName(inputPath)!, finalFilename);
                     
                     // Generar ruta temporal para asegurar que FFmpeg no falle por archivos iguales
                     string tempFilename = $"temp_{Guid.NewGuid().ToString().Substring(0, 8)}.mp3";
