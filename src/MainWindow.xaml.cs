@@ -678,15 +678,16 @@ namespace AlveRa
 
                     if (File.Exists(tempPath) && new FileInfo(tempPath).Length > 0)
                     {
-                        if (!keepOriginal && File.Exists(inputPath))
-                        {
-                            try { File.Delete(inputPath); } catch { }
-                        }
                         if (File.Exists(finalPath))
                         {
                             try { File.Delete(finalPath); } catch { }
                         }
                         File.Move(tempPath, finalPath);
+                        // El original se borra solo cuando el MP3 ya está en su sitio (y no es él mismo)
+                        if (!keepOriginal && File.Exists(inputPath) && !string.Equals(inputPath, finalPath, StringComparison.OrdinalIgnoreCase))
+                        {
+                            try { File.Delete(inputPath); } catch { }
+                        }
                     }
                     else
                     {
