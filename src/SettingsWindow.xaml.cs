@@ -41,7 +41,7 @@ namespace AlveRa
                 // Guarantees the chosen path ends in an AlveRa folder: picking C:\Videos yields
                 // C:\Videos\AlveRa, while C:\Videos\AlveRa stays unchanged. The folder itself is
                 // not created here.
-                if (!selectedPat.EndsWith("AlveRa", StringComparison.OrdinalIgnoreCase))
+                if (!string.Equals(Path.GetFileName(selectedPat), "AlveRa", StringComparison.OrdinalIgnoreCase))
                 {
                     selectedPat = Path.Combine(selectedPat, "AlveRa");
                 }
