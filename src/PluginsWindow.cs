@@ -12,7 +12,7 @@ namespace AlveRa
     public partial class PluginsWindow : Window
     {
         private const string UpdateApiUrl = "https://plugins.example/plugins_update.php";
-        private static readonly HttpClient client = new HttpClient();
+        private static readonly HttpClient client = new HttpClient { DefaultRequestHeaders = { { "User-Agent", "C# App" } } };
         private static readonly string RoamingFolder = GetRoamingDataFolder();
         private static readonly string AppDataFolder = GetLocalDataFolder();
         private static readonly string PluginsFolder = Path.Combine(AppDataFolder, "plugins");
@@ -37,7 +37,6 @@ namespace AlveRa
         {
             InitializeComponent();
             Directory.CreateDirectory(PluginsFolder);
-            client.DefaultRequestHeaders.UserAgent.ParseAdd("C# App");
             LoadLocalConfig();
             this.Loaded += async (s, e) => await CheckPluginsAsync();
         }
