@@ -37,15 +37,15 @@ namespace AlveRa
 
             if (folderDialog.ShowDialog() == true)
             {
-                string selectedPat = folderDialog.FolderName;
+                string selectedPath = folderDialog.FolderName;
                 // Guarantees the chosen path ends in an AlveRa folder: picking C:\Videos yields
                 // C:\Videos\AlveRa, while C:\Videos\AlveRa stays unchanged. The folder itself is
                 // not created here.
-                if (!string.Equals(Path.GetFileName(selectedPat), "AlveRa", StringComparison.OrdinalIgnoreCase))
+                if (!string.Equals(Path.GetFileName(selectedPath), "AlveRa", StringComparison.OrdinalIgnoreCase))
                 {
-                    selectedPat = Path.Combine(selectedPat, "AlveRa");
+                    selectedPath = Path.Combine(selectedPath, "AlveRa");
                 }
-                TxtDownloadPath.Text = selectedPat;
+                TxtDownloadPath.Text = selectedPath;
             }
         }
 
