@@ -294,11 +294,10 @@ namespace AlveRa
 
         private string GetTargetFolder(bool isAudio, string genre = "Pop")
         {
-            string baseDir = DownloadFolder;
-            string target = baseDir;
+            string target = DownloadFolder;
             if (_separateAudioVideo)
             {
-                target = Path.Combine(baseDir, isAudio ? "Audio" : "Video");
+                target = Path.Combine(DownloadFolder, isAudio ? "Audio" : "Video");
                 if (isAudio && _organizeByGenre)
                 {
                     var safeGenre = string.IsNullOrWhiteSpace(genre) ? "Sin Genero" : SanitizeFilename(genre);
@@ -822,11 +821,7 @@ namespace AlveRa
 
         private void BtnSettings_Click(object sender, RoutedEventArgs e)
         {
-            string currentExp = _currentUserExpirationDate;
-            bool currentSepVideo = _separateAudioVideo;
-            bool currentOrganizeGenre = _organizeByGenre;
-
-            var window = new SettingsWindow(_currentUserEmail, currentExp, DownloadFolder, currentSepVideo, currentOrganizeGenre);
+            var window = new SettingsWindow(_currentUserEmail, _currentUserExpirationDate, DownloadFolder, _separateAudioVideo, _organizeByGenre);
             window.Owner = this;
             bool? result = window.ShowDialog();
 
