@@ -14,8 +14,8 @@ namespace AlveRa
         private const string UpdateApiUrl = "https://plugins.example/plugins_update.php";
         private static readonly HttpClient client = new HttpClient { DefaultRequestHeaders = { { "User-Agent", "C# App" } } };
         private static readonly string RoamingFolder = GetRoamingDataFolder();
-        private static readonly string AppDataFolder = GetLocalDataFolder();
-        private static readonly string PluginsFolder = Path.Combine(AppDataFolder, "plugins");
+        private static readonly string LocalFolder = GetLocalDataFolder();
+        private static readonly string PluginsFolder = Path.Combine(LocalFolder, "plugins");
         private static readonly string PluginsConfigFile = Path.Combine(RoamingFolder, "plugins_config.json");
         
         private static string GetLocalDataFolder()
