@@ -66,7 +66,7 @@ namespace AlveRa
             _ = CheckAndUpdateYtdlpAsync();
         }
 
-        private async void MainWindow_Loaded(object sender, RoutedEventArgs e)
+        private void MainWindow_Loaded(object sender, RoutedEventArgs e)
         {
             CheckSessionToken();
         }
