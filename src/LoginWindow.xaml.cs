@@ -1,9 +1,5 @@
 using System;
 using System.Diagnostics;
-using System.IO;
-using System.Net.Http;
-using System.Text.Json;
-using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -11,11 +7,6 @@ namespace AlveRa
 {
     public partial class LoginWindow : Window
     {
-        private void BtnLogin_Click(object sender, RoutedEventArgs e)
-        {
-            ExecuteLogin();
-        }
-
         private void BtnRegister_Click(object sender, RoutedEventArgs e)
         {
             // Abrimos el plan de suscripción en el navegador por defecto
